@@ -72,7 +72,7 @@ public static class ImageSessionExtensions
     /// Depth-first and lazy; directories themselves are never yielded, so empty ones vanish from
     /// the result.
     /// </summary>
-    public static IEnumerable<IDirectoryEntry> FlattenFiles(IDirectoryEntry entry)
+    public static IEnumerable<IDirectoryEntry> FlattenFiles(this IDirectoryEntry entry)
     {
         if (!entry.IsDirectory)
         {

@@ -280,9 +280,9 @@ public static class OpticalLayoutDetector
         }
 
         cooked.Position = 0;
-        session = IsoImageSession.Open(displayPath, cooked, leaveOpen: false);
+        session = IsoImageSession.Open(displayPath, cooked, ownStream: true);
         // When cooked is raw itself, nothing extra is owned; the session disposes cooked itself,
-        // since leaveOpen is false.
+        // since it owns the stream.
         owned = ReferenceEquals(cooked, raw) ? null : cooked;
         return true;
     }

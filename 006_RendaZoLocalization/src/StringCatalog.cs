@@ -21,4 +21,20 @@ internal static partial class StringCatalog
         new LanguageInfo("pt-BR", "Português (Brasil)", "Portuguese (Brazil)", "pt-BR"),
         new LanguageInfo("ru", "Русский", "Russian", "ru-RU"),
     };
+
+    /// <summary>
+    /// Parses every built-in table under its language code; ja and ko have no table and fall back
+    /// to English.
+    /// </summary>
+    public static Dictionary<string, Dictionary<string, string>> Build() => new(StringComparer.Ordinal)
+    {
+        ["en"] = TableParser.Parse(English.Source),
+        ["zh-Hans"] = TableParser.Parse(ChineseSimplified.Source),
+        ["zh-Hant"] = TableParser.Parse(ChineseTraditional.Source),
+        ["de"] = TableParser.Parse(German.Source),
+        ["fr"] = TableParser.Parse(French.Source),
+        ["es"] = TableParser.Parse(Spanish.Source),
+        ["pt-BR"] = TableParser.Parse(PortugueseBrazil.Source),
+        ["ru"] = TableParser.Parse(Russian.Source),
+    };
 }

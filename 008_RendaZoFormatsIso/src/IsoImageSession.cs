@@ -124,13 +124,13 @@ public sealed class IsoImageSession : IImageSession
             {
                 var info = _fileSystem.GetDirectoryInfo(discPath);
                 return new IsoDirectoryEntry(_fileSystem, discPath, info.Name, isDirectory: true, size: 0,
-                    lastWriteUtc: info.LastWriteTimeUtc, _sync);
+                    lastWriteTimeUtc: info.LastWriteTimeUtc, _sync);
             }
             if (_fileSystem.FileExists(discPath))
             {
                 var info = _fileSystem.GetFileInfo(discPath);
                 return new IsoDirectoryEntry(_fileSystem, discPath, info.Name, isDirectory: false, size: info.Length,
-                    lastWriteUtc: info.LastWriteTimeUtc, _sync);
+                    lastWriteTimeUtc: info.LastWriteTimeUtc, _sync);
             }
             // The cast gives the lambda a nullable result type so the lock helper returns null for
             // a missing path.
