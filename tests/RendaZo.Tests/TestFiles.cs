@@ -100,3 +100,15 @@ public sealed class RecordingJob : IJobContext
     public void Report(double percent, string message, long bytesDone = 0, long bytesTotal = 0) =>
         Reports.Add((percent, message));
 }
+
+internal static class TestEnvironment
+{
+    /// <summary>Settings, mount records and caches go to a private folder, never the user's own.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Isolate()
+    {
+        var home = Directory.CreateTempSubdirectory("rendazo-home-").FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
+    }
+}
