@@ -1763,7 +1763,7 @@ public partial class MainWindow
 
     private void NewVcd_Click(object sender, RoutedEventArgs e)
     {
-        Alert(L.T(""), MessageBoxImage.Information);
+        Alert(L.T("Msg.Vcd"), MessageBoxImage.Information);
         NewData_Click(sender, e);
     }
 
@@ -2512,6 +2512,32 @@ public partial class MainWindow
         }
     }
 
+    /// <summary>
+    /// Every filter the query sets must hold; blank ones are skipped. The dates are the pickers'
+    /// local midnights, so Before leaves out that day and After keeps it. An entry without a
+    /// modified time fails any date filter. Text is checked last since it reads the file.
+    /// </summary>
+    private static bool MatchesImageSearch(IDirectoryEntry entry, ImageSearchQuery query)
+    {
+        if (!string.IsNullOrWhiteSpace(query.Name) && !NameMatches(entry.Name, query.Name))
+        {
+            return false;
+        }
+        if (query.Before is not null || query.After is not null)
+        {
+            if (entry.LastWriteTimeUtc is not { } modifiedUtc)
+            {
+                return false;
+            }
+            var modified = modifiedUtc.ToLocalTime();
+            if ((query.Before is { } before && modified >= before) || (query.After is { } after && modified < after))
+            {
+                return false;
+            }
+        }
+        return string.IsNullOrWhiteSpace(query.Text) || ContainsText(entry, query.Text);
+    }
+
     private static bool NameMatches(string name, string pattern)
     {
         if (pattern.Contains('*', StringComparison.Ordinal) || pattern.Contains('?', StringComparison.Ordinal))
@@ -2861,7 +2887,7 @@ public partial class MainWindow
         {
             try
             {
-                result = _mounter.Mount(path, preferredLetter: preferred, onConvert: (i, o, j) => Catalog.Convert(_registry, i, o, j), job: job);
+                result = _mounter.Mount(path, preferredLetter: preferred, convertToIso: (i, o, j) => Catalog.Convert(_registry, i, o, j), job: job);
             }
             catch (VirtualDriveFullException ex)
             {
@@ -3085,15 +3111,23 @@ public partial class MainWindow
     private void RunJob(string name, Action<IJobContext> work, Action? onSuccess = null)
     {
         var job = _jobs.Run(name, work);
+        // A failed job raises Changed twice (status, then message), so the outcome is taken once.
+        var settled = false;
         job.Changed += (_, _) => InvokeOnUi(() =>
         {
             RefreshJobUi();
-            if (job.Status == JobStatus.Completed)
+            if (settled)
             {
+                return;
+            }
+            if (job.Status == JobStatus.Succeeded)
+            {
+                settled = true;
                 onSuccess?.Invoke();
             }
             else if (job.Status == JobStatus.Failed && job.Error is not null)
             {
+                settled = true;
                 Alert(job.Error.Message, MessageBoxImage.Error);
             }
         });
