@@ -45,9 +45,10 @@ public static class MountCache
                 File.Copy(sourcePath, output, overwrite: true);
                 return output;
             }
-            // Conversion writes to a .part file and is moved into place only on success, so a
+            // Conversion writes to <hash>.part.iso and is moved into place only on success, so a
             // failed or interrupted convert never leaves a file that the check above would accept.
-            var part = output + ".part";
+            // The part file still ends in .iso, so a rebuilding convert finds the ISO writer for it.
+            var part = Path.ChangeExtension(output, ".part.iso");
             if (File.Exists(part)) File.Delete(part);
             convert(sourcePath, part, job);
             File.Move(part, output, overwrite: true);
