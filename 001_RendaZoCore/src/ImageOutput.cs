@@ -19,8 +19,8 @@ public static class ImageOutput
     }
 
     /// <summary>
-    /// Yields the paired .bin for a .cue and the .cue for a .bin; any other extension yields
-    /// nothing.
+    /// Yields the paired .bin for a .cue and the .cue for a .bin, and for a .dsim the split
+    /// volumes .d01, .d02 … that exist beside it; any other extension yields nothing.
     /// </summary>
     public static IEnumerable<string> CompanionPaths(string path)
     {
@@ -31,11 +31,16 @@ public static class ImageOutput
             yield return Path.ChangeExtension(path,
                 extension.Equals(".cue", StringComparison.OrdinalIgnoreCase) ? ".bin" : ".cue");
         }
+        if (extension.Equals(".dsim", StringComparison.OrdinalIgnoreCase))
+        {
+            for (var i = 1; File.Exists(Path.ChangeExtension(path, $".d{i:00}")); i++)
+                yield return Path.ChangeExtension(path, $".d{i:00}");
+        }
     }
 
     /// <summary>
     /// Replaces the destination with a staged output. A CUE's companion BIN travels with its sheet instead
-    /// of leaving a mismatched pair — or stale sibling — behind.
+    /// of leaving a mismatched pair — or stale sibling — behind; a DSIM's split volumes travel with it too.
     /// </summary>
     public static void Replace(string stagingPath, string outputPath)
     {
