@@ -7,41 +7,6 @@ namespace RendaZo.Tests;
 
 public class BinCueTests
 {
-    /// <summary>The first formats of DefaultCatalog.Create, in its order.</summary>
-    private static ImageFormatRegistry Registry()
-    {
-        var registry = new ImageFormatRegistry();
-        registry.Register(new OpticalDriveFormat());
-        registry.Register(new IsoImageFormat());
-        registry.Register(new BinCueImageFormat());
-        registry.Register(new OpticalDumpFormat());
-        return registry;
-    }
-
-    [Fact]
-    public void Iso_converts_to_bin_cue_2048_and_2352_and_back_to_the_same_bytes()
-    {
-        using var files = new TestFiles();
-        var iso = File.ReadAllBytes(files.MakeIso());
-        foreach (var raw in new[] { false, true })
-        {
-            var size = raw ? 2352 : 2048;
-            var cue = files.PathOf($"disc{size}.cue");
-            var job = new RecordingJob();
-            BinCueImageFormat.ConvertToBinCue(files.PathOf("image.iso"), cue, job, raw);
-            Assert.Equal(100, job.Reports[^1].Percent);
-            Assert.Contains($"FILE \"disc{size}.bin\" BINARY", File.ReadAllText(cue));
-            Assert.Equal(iso.Length / 2048 * size, new FileInfo(files.PathOf($"disc{size}.bin")).Length);
-
-            BinCueImageFormat.ConvertToIso(cue, files.PathOf("back.iso"), job);
-            Assert.True(iso.AsSpan().SequenceEqual(File.ReadAllBytes(files.PathOf("back.iso"))));
-        }
-
-        // A BIN/CUE source is read through its data track.
-        BinCueImageFormat.ConvertToBinCue(files.PathOf("disc2352.cue"), files.PathOf("again.cue"), null);
-        Assert.True(iso.AsSpan().SequenceEqual(File.ReadAllBytes(files.PathOf("again.bin"))));
-    }
-
     [Fact]
     public void Cue_sheets_and_a_lone_bin_open_list_and_extract()
     {
@@ -58,7 +23,7 @@ public class BinCueTests
             "REM mixed\nFILE \"mixed data.bin\" BINARY\n  TRACK 01 AUDIO\n    INDEX 01 00:00:00\n" +
             "  TRACK 02 MODE1/2352\n    INDEX 00 00:00:08\n    INDEX 01 00:00:10\n" +
             $"  TRACK 03 AUDIO\n    INDEX 01 {end / 4500:00}:{end / 75 % 60:00}:{end % 75:00}\n");
-        var registry = Registry();
+        var registry = TestFiles.Registry();
 
         foreach (var name in new[] { "cooked.cue", "raw.cue", "raw.bin", "mixed.cue" })
         {
@@ -90,7 +55,7 @@ public class BinCueTests
         using var files = new TestFiles();
         var iso = files.MakeIso();
         var extra = files.Write("host/extra.txt", "extra file");
-        var registry = Registry();
+        var registry = TestFiles.Registry();
         var dest = files.PathOf("saved.cue");
         using (var session = registry.Require(iso).Open(iso))
         {

@@ -6,15 +6,6 @@ namespace RendaZo.Tests;
 
 public class DsimTests
 {
-    /// <summary>The formats these jobs go through, as the program registers them.</summary>
-    private static ImageFormatRegistry Registry()
-    {
-        var registry = new ImageFormatRegistry();
-        registry.Register(new IsoImageFormat());
-        registry.Register(new DsimImageFormat());
-        return registry;
-    }
-
     private static string[] Volumes(string dsim) => [dsim, .. ImageOutput.CompanionPaths(dsim)];
 
     [Fact]
@@ -22,7 +13,7 @@ public class DsimTests
     {
         using var files = new TestFiles();
         var iso = files.MakeIso();
-        var registry = Registry();
+        var registry = TestFiles.Registry();
         var dest = files.PathOf("disc.dsim");
         var job = new RecordingJob();
         // As the Compress window's job does it.
@@ -62,7 +53,7 @@ public class DsimTests
     {
         using var files = new TestFiles();
         var iso = files.MakeIso();
-        var registry = Registry();
+        var registry = TestFiles.Registry();
         using var session = registry.Require(iso).Open(iso);
         var composition = new ImageComposition(session);
         composition.Add(files.Write("extra.txt", "added later"), "/docs/extra.txt");
@@ -90,7 +81,7 @@ public class DsimTests
     public void Plain_images_foreign_or_cut_files_stale_volumes_and_partial_reads_follow_the_format()
     {
         using var files = new TestFiles();
-        var registry = Registry();
+        var registry = TestFiles.Registry();
         var host = files.HostTree();
         var dsim = new DsimImageFormat();
 

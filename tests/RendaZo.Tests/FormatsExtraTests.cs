@@ -9,26 +9,8 @@ namespace RendaZo.Tests;
 
 public class FormatsExtraTests
 {
-    /// <summary>
-    /// The formats of this area in the catalog's order (DefaultCatalog.Create, which can replace
-    /// this once the catalog builds).
-    /// </summary>
-    private static ImageFormatRegistry Registry()
-    {
-        var registry = new ImageFormatRegistry();
-        registry.Register(new OpticalDriveFormat());
-        registry.Register(new IsoImageFormat());
-        registry.Register(new OpticalDumpFormat());
-        registry.Register(new ArchiveImageFormat());
-        registry.Register(new VirtualDiskFormat());
-        registry.Register(new DmgImageFormat());
-        registry.Register(new WimImageFormat());
-        registry.Register(new PhysicalDiskFormat());
-        return registry;
-    }
-
     /// <summary>Each 2048-byte sector wrapped as a MODE1/2352 sector: sync, header, data, zeroed EDC/ECC.</summary>
-    private static byte[] RawMode1(byte[] iso, int leadingSectors = 0)
+    internal static byte[] RawMode1(byte[] iso, int leadingSectors = 0)
     {
         var sectors = iso.Length / 2048;
         var raw = new byte[(leadingSectors + sectors) * 2352L];
@@ -70,7 +52,7 @@ public class FormatsExtraTests
         File.WriteAllBytes(files.PathOf("headed.nrg"), RawMode1(iso, leadingSectors: 150));
         File.WriteAllBytes(files.PathOf("clone.img"), RawMode1(iso));
         File.WriteAllText(files.PathOf("clone.ccd"), "[CloneCD]\nVersion=3\n");
-        var registry = Registry();
+        var registry = TestFiles.Registry();
 
         foreach (var name in new[] { "raw.img", "headed.nrg", "clone.ccd" })
         {
@@ -124,7 +106,7 @@ public class FormatsExtraTests
         if (name.EndsWith(".zip")) ZipFile.CreateFromDirectory(source, path);
         else Run("7z", source, "a", path, ".");
 
-        using var session = Registry().Require(path).Open(path);
+        using var session = TestFiles.Registry().Require(path).Open(path);
         Assert.Equal("Archive", session.FormatName);
         Assert.Equal("tree", session.Info.VolumeLabel);
         TestFiles.SameFiles(TestFiles.HostFiles(source), TestFiles.ImageFiles(session.Root));
@@ -142,7 +124,7 @@ public class FormatsExtraTests
         var wim = files.PathOf("tree.wim");
         Run("wimlib-imagex", files.Root, "capture", source, wim, "TESTWIM");
 
-        using (var session = Registry().Require(wim).Open(wim))
+        using (var session = TestFiles.Registry().Require(wim).Open(wim))
         {
             Assert.Equal("WIM", session.FormatName);
             Assert.Equal("TESTWIM", session.Info.VolumeLabel);
@@ -158,7 +140,7 @@ public class FormatsExtraTests
         }
 
         File.WriteAllText(files.PathOf("fake.wim"), "not a wim");
-        var error = Assert.Throws<ImageFormatException>(() => Registry().Require(files.PathOf("fake.wim")).Open(files.PathOf("fake.wim")));
+        var error = Assert.Throws<ImageFormatException>(() => TestFiles.Registry().Require(files.PathOf("fake.wim")).Open(files.PathOf("fake.wim")));
         Assert.StartsWith("Failed to open WIM/ESD", error.Message);
     }
 
@@ -182,7 +164,7 @@ public class FormatsExtraTests
         // Disk formats whose DiscUtils packages are not served end in the code's own error.
         File.WriteAllBytes(files.PathOf("disk.vhd"), new byte[4096]);
         File.WriteAllBytes(files.PathOf("disk.dmg"), new byte[4096]);
-        var registry = Registry();
+        var registry = TestFiles.Registry();
         Assert.Contains("Could not open virtual disk", Assert.Throws<ImageFormatException>(() => registry.Require(files.PathOf("disk.vhd")).Open(files.PathOf("disk.vhd"))).Message);
         Assert.Contains("Could not open DMG", Assert.Throws<ImageFormatException>(() => registry.Require(files.PathOf("disk.dmg")).Open(files.PathOf("disk.dmg"))).Message);
     }

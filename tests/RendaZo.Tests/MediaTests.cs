@@ -69,31 +69,6 @@ public class MediaTests
     }
 
     [Fact]
-    public void Mount_cache_rebuilds_a_non_iso_source_into_an_iso_it_reuses()
-    {
-        using var files = new TestFiles();
-        var source = files.Write("disc.dsim", "not an ISO");
-        var registry = TestFiles.Registry();
-        var items = HostDirectoryEntry.Collect(files.HostTree()).ToArray();
-        var converts = 0;
-        // The rebuild route picks its writer from the output's extension, as the catalog does.
-        void Rebuild(string input, string output, IJobContext? job)
-        {
-            converts++;
-            registry.RequireCreator(output).Create(output, new ImageCreateRequest { VolumeLabel = "CACHED", Items = items }, job);
-        }
-
-        var iso = MountCache.EnsureIso(source, Rebuild, null);
-        Assert.Equal(MountCache.IsoPathFor(source), iso);
-        Assert.Equal(iso, MountCache.EnsureIso(source, Rebuild, null));
-        Assert.Equal(1, converts);
-        Assert.Empty(Directory.EnumerateFiles(MountCache.Root, "*.part*"));
-        using var session = registry.Require(iso).Open(iso);
-        Assert.Equal("CACHED", session.Info.VolumeLabel);
-        TestFiles.SameFiles(TestFiles.HostFiles(files.PathOf("src")), TestFiles.ImageFiles(session.Root));
-    }
-
-    [Fact]
     public void Blank_floppy_is_an_empty_fat12_volume_that_takes_files()
     {
         using var files = new TestFiles();

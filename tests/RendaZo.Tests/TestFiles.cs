@@ -1,5 +1,4 @@
 using RendaZo.Core;
-using RendaZo.Formats.Iso;
 
 namespace RendaZo.Tests;
 
@@ -37,12 +36,7 @@ public sealed class TestFiles : IDisposable
     }
 
     /// <summary>The registry the program builds.</summary>
-    public static ImageFormatRegistry Registry()
-    {
-        var registry = new ImageFormatRegistry();
-        registry.Register(new IsoImageFormat());
-        return registry;
-    }
+    public static ImageFormatRegistry Registry() => RendaZo.Catalog.DefaultCatalog.Create();
 
     /// <summary>Writes an image the way the program saves one: staged, then swapped in.</summary>
     public static void Save(ImageFormatRegistry registry, string dest, ImageCreateRequest request, IJobContext? job = null)
