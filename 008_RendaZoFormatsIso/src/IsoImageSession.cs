@@ -111,26 +111,29 @@ public sealed class IsoImageSession : IImageSession
         return new IsoImageSession(displayPath, stream, fileSystem, ownedReader, info, ownStream);
     }
 
-    public IDirectoryEntry? Find(string imagePath)
+    public IDirectoryEntry? Find(string imagePath) => Find(_fileSystem, _sync, Root, imagePath);
+
+    /// <summary>Looks a path up in any DiscUtils file system whose reads go under <paramref name="sync"/>.</summary>
+    internal static IDirectoryEntry? Find(DiscFileSystem fileSystem, object sync, IDirectoryEntry root, string imagePath)
     {
         var normalized = ImagePaths.Normalize(imagePath);
-        if (normalized == "/") return Root;
+        if (normalized == "/") return root;
 
         // Directory and file lookups share the lock because they read from the shared stream.
-        return SessionIo.Locked(_sync, () =>
+        return SessionIo.Locked(sync, () =>
         {
             var discPath = ImagePaths.ToDisc(normalized);
-            if (_fileSystem.DirectoryExists(discPath))
+            if (fileSystem.DirectoryExists(discPath))
             {
-                var info = _fileSystem.GetDirectoryInfo(discPath);
-                return new IsoDirectoryEntry(_fileSystem, discPath, info.Name, isDirectory: true, size: 0,
-                    lastWriteTimeUtc: info.LastWriteTimeUtc, _sync);
+                var info = fileSystem.GetDirectoryInfo(discPath);
+                return new IsoDirectoryEntry(fileSystem, discPath, info.Name, isDirectory: true, size: 0,
+                    lastWriteTimeUtc: info.LastWriteTimeUtc, sync);
             }
-            if (_fileSystem.FileExists(discPath))
+            if (fileSystem.FileExists(discPath))
             {
-                var info = _fileSystem.GetFileInfo(discPath);
-                return new IsoDirectoryEntry(_fileSystem, discPath, info.Name, isDirectory: false, size: info.Length,
-                    lastWriteTimeUtc: info.LastWriteTimeUtc, _sync);
+                var info = fileSystem.GetFileInfo(discPath);
+                return new IsoDirectoryEntry(fileSystem, discPath, info.Name, isDirectory: false, size: info.Length,
+                    lastWriteTimeUtc: info.LastWriteTimeUtc, sync);
             }
             // The cast gives the lambda a nullable result type so the lock helper returns null for
             // a missing path.
