@@ -3,6 +3,9 @@ using RendaZo.Localization;
 
 namespace RendaZo.Tests;
 
+/// <summary>Switching the language is global, so these run alone, never beside tests that compare messages.</summary>
+[CollectionDefinition(nameof(CoreJobTests), DisableParallelization = true)]
+[Collection(nameof(CoreJobTests))]
 public class CoreJobTests
 {
     private static Job Finish(Job job)
