@@ -82,7 +82,7 @@ internal static class CdromToc
 /// stream. Every device call holds the shared gate, so reads of other tracks on the same handle
 /// never interleave.
 /// </summary>
-internal sealed class CdromRawStream : Stream
+internal sealed class CdromRawStream : ReadOnlyViewStream
 {
     private const int IOCTL_CDROM_RAW_READ = 0x0002403E;
     private const int RawSectorSize = 2352;
@@ -95,7 +95,6 @@ internal sealed class CdromRawStream : Stream
     private readonly long _sectorCount;
     private readonly int _trackMode;
     private readonly byte[] _chunk = new byte[SectorsPerRead * RawSectorSize];
-    private long _position;
 
     /// <param name="trackMode">RAW_READ_INFO.TrackMode: 0 YellowMode2 (data), 2 CDDA (audio).</param>
     public CdromRawStream(SafeFileHandle handle, object gate, long startLba, long sectorCount, int trackMode)
@@ -107,28 +106,19 @@ internal sealed class CdromRawStream : Stream
         _trackMode = trackMode;
     }
 
-    public override bool CanRead => true;
-    public override bool CanSeek => true;
-    public override bool CanWrite => false;
     public override long Length => _sectorCount * RawSectorSize;
-
-    public override long Position
-    {
-        get => _position;
-        set => _position = value;
-    }
 
     public override int Read(byte[] buffer, int offset, int count)
     {
-        if (_position >= Length || count <= 0) return 0;
+        if (Position >= Length || count <= 0) return 0;
         if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("Raw CD reads need Windows.");
-        var sector = _position / RawSectorSize;
-        var within = (int)(_position % RawSectorSize);
+        var sector = Position / RawSectorSize;
+        var within = (int)(Position % RawSectorSize);
         var sectors = (int)Math.Min(SectorsPerRead, _sectorCount - sector);
         ReadSectors(_startLba + sector, sectors);
         var copy = (int)Math.Min(count, sectors * RawSectorSize - within);
         Array.Copy(_chunk, within, buffer, offset, copy);
-        _position += copy;
+        Position += copy;
         return copy;
     }
 
@@ -150,17 +140,6 @@ internal sealed class CdromRawStream : Stream
                 throw new IOException($"Raw read of sector {lba} returned {returned} bytes.");
         }
     }
-
-    public override long Seek(long offset, SeekOrigin origin) => _position = origin switch
-    {
-        SeekOrigin.Begin => offset,
-        SeekOrigin.Current => _position + offset,
-        _ => Length + offset,
-    };
-
-    public override void Flush() { }
-    public override void SetLength(long value) => throw new NotSupportedException();
-    public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
 }
 
 internal static class CdromNative

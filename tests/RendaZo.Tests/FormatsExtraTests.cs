@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO.Compression;
 using System.Text;
 using RendaZo.Core;
@@ -29,17 +28,6 @@ public class FormatsExtraTests
     }
 
     private static byte Bcd(int value) => (byte)(value / 10 * 16 + value % 10);
-
-    private static void Run(string tool, string workingDirectory, params string[] arguments)
-    {
-        var start = new ProcessStartInfo(tool) { WorkingDirectory = workingDirectory, RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var argument in arguments) start.ArgumentList.Add(argument);
-        using var process = Process.Start(start)!;
-        var error = process.StandardError.ReadToEndAsync();
-        process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        Assert.True(process.ExitCode == 0, $"{tool} failed: {error.Result}");
-    }
 
     [Fact]
     public void Raw_dumps_and_descriptors_open_extract_and_convert_to_the_same_iso()
@@ -104,7 +92,7 @@ public class FormatsExtraTests
         var source = files.HostTree();
         var path = files.PathOf(name);
         if (name.EndsWith(".zip")) ZipFile.CreateFromDirectory(source, path);
-        else Run("7z", source, "a", path, ".");
+        else TestFiles.Run("7z", "a", path, Path.Combine(source, "*"));
 
         using var session = TestFiles.Registry().Require(path).Open(path);
         Assert.Equal("Archive", session.FormatName);
@@ -122,7 +110,7 @@ public class FormatsExtraTests
         using var files = new TestFiles();
         var source = files.HostTree();
         var wim = files.PathOf("tree.wim");
-        Run("wimlib-imagex", files.Root, "capture", source, wim, "TESTWIM");
+        TestFiles.Run("wimlib-imagex", "capture", source, wim, "TESTWIM");
 
         using (var session = TestFiles.Registry().Require(wim).Open(wim))
         {

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using RendaZo.Core;
 using RendaZo.Localization;
 using RendaZo.Media;
@@ -78,17 +77,17 @@ public class MediaTests
 
         Assert.Equal(1_474_560, new FileInfo(image).Length);
         Assert.Equal(100, job.Reports[^1].Percent);
-        var info = Run("minfo", "-i", image, "::");
+        var info = TestFiles.Run("minfo", "-i", image, "::");
         Assert.Contains("disk type=\"FAT12   \"", info);
         Assert.Contains("media descriptor byte: 0xf0", info);
         Assert.Contains("sectors per fat: 9", info);
-        var empty = Run("mdir", "-i", image, "::");
+        var empty = TestFiles.Run("mdir", "-i", image, "::");
         Assert.Contains("No files", empty);
         Assert.Contains("1 457 664 bytes free", empty);
         var note = files.Write("note.txt", "on a floppy");
-        Run("mcopy", "-i", image, note, "::NOTE.TXT");
-        Assert.Contains("NOTE", Run("mdir", "-i", image, "::"));
-        Assert.Equal("on a floppy", Run("mtype", "-i", image, "::NOTE.TXT"));
+        TestFiles.Run("mcopy", "-i", image, note, "::NOTE.TXT");
+        Assert.Contains("NOTE", TestFiles.Run("mdir", "-i", image, "::"));
+        Assert.Equal("on a floppy", TestFiles.Run("mtype", "-i", image, "::NOTE.TXT"));
         Assert.Empty(FloppyImages.FloppyLetters());
     }
 
@@ -97,27 +96,15 @@ public class MediaTests
     {
         using var files = new TestFiles();
         var wav = files.PathOf("tone.wav");
-        Run("ffmpeg", "-hide_banner", "-nostdin", "-f", "lavfi", "-i", "sine=frequency=440:duration=0.5", wav);
+        TestFiles.Run("ffmpeg", "-hide_banner", "-nostdin", "-f", "lavfi", "-i", "sine=frequency=440:duration=0.5", wav);
         var mp3 = files.PathOf("tone.mp3");
         var job = new RecordingJob();
 
         new AudioConverter().Convert(wav, mp3, job);
-        Assert.Equal("mp3,audio", Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_name,codec_type", "-of", "csv=p=0", mp3).Trim());
+        Assert.Equal("mp3,audio", TestFiles.Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_name,codec_type", "-of", "csv=p=0", mp3).Trim());
         Assert.Equal([L.T("Progress.Ffmpeg"), L.T("Progress.AudioConverted")], job.Reports.Select(report => report.Message));
 
         var text = files.Write("notes.txt", "no sound here");
         Assert.Throws<ImageFormatException>(() => new AudioConverter().Convert(text, files.PathOf("notes.mp3"), null));
-    }
-
-    private static string Run(string tool, params string[] arguments)
-    {
-        var start = new ProcessStartInfo(tool) { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var argument in arguments) start.ArgumentList.Add(argument);
-        using var process = Process.Start(start)!;
-        var error = process.StandardError.ReadToEndAsync();
-        var output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        Assert.True(process.ExitCode == 0, $"{tool} failed: {error.Result}");
-        return output;
     }
 }

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using RendaZo.Core;
 
 namespace RendaZo.Tests;
@@ -78,6 +79,19 @@ public sealed class TestFiles : IDisposable
         Assert.Equal(expected.Keys.Order(StringComparer.OrdinalIgnoreCase), actual.Keys.Order(StringComparer.OrdinalIgnoreCase), StringComparer.OrdinalIgnoreCase);
         foreach (var (path, bytes) in expected)
             Assert.True(bytes.AsSpan().SequenceEqual(actual[path]), path);
+    }
+
+    /// <summary>Runs a Debian tool the test drives and returns what it printed; a failure fails the test.</summary>
+    public static string Run(string tool, params string[] arguments)
+    {
+        var start = new ProcessStartInfo(tool) { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var argument in arguments) start.ArgumentList.Add(argument);
+        using var process = Process.Start(start)!;
+        var error = process.StandardError.ReadToEndAsync();
+        var output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        Assert.True(process.ExitCode == 0, $"{tool} failed: {error.Result}");
+        return output;
     }
 
     public void Dispose()

@@ -155,14 +155,13 @@ internal sealed class DsimEntry : IDirectoryEntry
     /// Reads one file's chunks on demand; seekable, since ISO writing positions its sources, and
     /// a seek decodes only the chunk it lands in.
     /// </summary>
-    private sealed class DsimFileStream : Stream
+    private sealed class DsimFileStream : ReadOnlyViewStream
     {
         private readonly DsimEntry _entry;
         /// <summary>Record offsets of the chunks found so far; the first is the entry's.</summary>
         private readonly List<long> _chunkOffsets;
         private byte[] _chunk = [];
         private int _chunkIndex = -1;
-        private long _position;
 
         public DsimFileStream(DsimEntry entry)
         {
@@ -170,26 +169,17 @@ internal sealed class DsimEntry : IDirectoryEntry
             _chunkOffsets = [entry._offset];
         }
 
-        public override bool CanRead => true;
-        public override bool CanSeek => true;
-        public override bool CanWrite => false;
         public override long Length => _entry.Size;
-
-        public override long Position
-        {
-            get => _position;
-            set => _position = value >= 0 ? value : throw new ArgumentOutOfRangeException(nameof(value));
-        }
 
         public override int Read(byte[] buffer, int offset, int count)
         {
-            if (_position >= _entry.Size || count == 0) return 0;
-            var index = (int)(_position / DsimHeader.ChunkSize);
+            if (Position >= _entry.Size || count == 0) return 0;
+            var index = (int)(Position / DsimHeader.ChunkSize);
             if (index != _chunkIndex) Load(index);
-            var within = (int)(_position - (long)index * DsimHeader.ChunkSize);
+            var within = (int)(Position - (long)index * DsimHeader.ChunkSize);
             var read = Math.Min(count, _chunk.Length - within);
             Array.Copy(_chunk, within, buffer, offset, read);
-            _position += read;
+            Position += read;
             return read;
         }
 
@@ -210,16 +200,5 @@ internal sealed class DsimEntry : IDirectoryEntry
             _chunk = chunk;
             _chunkIndex = index;
         }
-
-        public override long Seek(long offset, SeekOrigin origin) => Position = origin switch
-        {
-            SeekOrigin.Current => _position + offset,
-            SeekOrigin.End => _entry.Size + offset,
-            _ => offset
-        };
-
-        public override void Flush() { }
-        public override void SetLength(long value) => throw new NotSupportedException();
-        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
     }
 }
