@@ -29,7 +29,7 @@ public static class DefaultCatalog
 
     /// <summary>
     /// Routing depends only on the file extensions, checked in this order: a .cue or .bin target
-    /// wins first, then a .cue/.bin or optical dump source, then ISO-to-ISO, then a generic
+    /// wins first, then a .cue/.bin or optical dump source to ISO, then ISO-to-ISO, then a generic
     /// rebuild.
     /// </summary>
     public static void Convert(ImageFormatRegistry registry, string input, string output, IJobContext? job,
@@ -71,16 +71,16 @@ public static class DefaultCatalog
             return;
         }
 
-        if (inExt.Equals(".cue", StringComparison.OrdinalIgnoreCase) ||
-            inExt.Equals(".bin", StringComparison.OrdinalIgnoreCase))
+        var toIso = outExt.Equals(".iso", StringComparison.OrdinalIgnoreCase);
+        if (toIso && (inExt.Equals(".cue", StringComparison.OrdinalIgnoreCase) ||
+            inExt.Equals(".bin", StringComparison.OrdinalIgnoreCase)))
         {
             BinCueImageFormat.ConvertToIso(input, output, job);
             return;
         }
 
-        // These dump sources always become ISO through their own converter, whatever the output
-        // extension.
-        if (new[] { ".nrg", ".mdf", ".mds", ".ccd" }.Contains(inExt, StringComparer.OrdinalIgnoreCase))
+        // These dump sources become ISO through their own converter; other outputs are rebuilt below.
+        if (toIso && new[] { ".nrg", ".mdf", ".mds", ".ccd" }.Contains(inExt, StringComparer.OrdinalIgnoreCase))
         {
             OpticalDumpFormat.ConvertToIso(input, output, job);
             return;

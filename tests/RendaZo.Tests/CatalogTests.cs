@@ -59,11 +59,18 @@ public class CatalogTests
         DefaultCatalog.Convert(registry, files.PathOf("source.zip"), files.PathOf("from-zip.iso"), new RecordingJob());
         // A source the BIN/CUE writer can't take directly is rebuilt into a sheet.
         DefaultCatalog.Convert(registry, dsim, files.PathOf("from-dsim.cue"), new RecordingJob(), rawMode12352: true);
+        // A sheet and an optical dump converted to DSIM become DSIM containers, not ISO bytes.
+        DefaultCatalog.Convert(registry, iso, files.PathOf("disc.cue"), null);
+        File.WriteAllBytes(files.PathOf("dump.mdf"), FormatsExtraTests.RawMode1(File.ReadAllBytes(iso), leadingSectors: 150));
+        DefaultCatalog.Convert(registry, files.PathOf("disc.cue"), files.PathOf("from-cue.dsim"), new RecordingJob());
+        DefaultCatalog.Convert(registry, files.PathOf("dump.mdf"), files.PathOf("from-mdf.dsim"), new RecordingJob());
 
-        foreach (var (name, label) in new[] { ("converted.dsim", "TESTDISC"), ("from-dsim.iso", "TESTDISC"), ("from-zip.iso", "SOURCE"), ("from-dsim.cue", "TESTDISC") })
+        foreach (var (name, label) in new[] { ("converted.dsim", "TESTDISC"), ("from-dsim.iso", "TESTDISC"), ("from-zip.iso", "SOURCE"), ("from-dsim.cue", "TESTDISC"), ("from-cue.dsim", "TESTDISC"), ("from-mdf.dsim", "TESTDISC") })
         {
             var path = files.PathOf(name);
-            using var session = registry.Require(path).Open(path);
+            var format = registry.Require(path);
+            using var session = format.Open(path);
+            if (name.EndsWith(".dsim")) Assert.Equal("DSIM", format.Name);
             Assert.Equal(label, session.Info.VolumeLabel);
             TestFiles.SameFiles(expected, TestFiles.ImageFiles(session.Root));
         }

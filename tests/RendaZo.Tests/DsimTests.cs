@@ -72,9 +72,22 @@ public class DsimTests
         var volumes = Volumes(dest);
         Assert.Equal(["composed.dsim", "composed.d01", "composed.d02", "composed.d03"], volumes.Select(Path.GetFileName));
         Assert.Equal(volumes.Order(), Directory.GetFiles(files.PathOf("saved")).Order());
-        using var saved = registry.Require(dest).Open(dest);
-        Assert.Equal(volumes.Sum(volume => new FileInfo(volume).Length), saved.Info.ImageSize);
-        TestFiles.SameFiles(TestFiles.ImageFiles(composition.Root), TestFiles.ImageFiles(saved.Root));
+        using (var saved = registry.Require(dest).Open(dest))
+        {
+            Assert.Equal(volumes.Sum(volume => new FileInfo(volume).Length), saved.Info.ImageSize);
+            Assert.Contains("zstd", saved.Info.Notes);
+            TestFiles.SameFiles(TestFiles.ImageFiles(composition.Root), TestFiles.ImageFiles(saved.Root));
+        }
+
+        // The first record after the header is a file's chunk, stored as a zstd frame; a damaged one
+        // ends in the format's own error.
+        var bytes = File.ReadAllBytes(dest);
+        var frame = DsimHeader.Size + 4;
+        Assert.Equal([0x28, 0xB5, 0x2F, 0xFD], bytes[frame..(frame + 4)]);
+        bytes[frame] ^= 0xFF;
+        File.WriteAllBytes(dest, bytes);
+        using var damaged = registry.Require(dest).Open(dest);
+        Assert.Equal("The DSIM image is damaged.", Assert.Throws<ImageFormatException>(() => TestFiles.ImageFiles(damaged.Root)).Message);
     }
 
     [Fact]

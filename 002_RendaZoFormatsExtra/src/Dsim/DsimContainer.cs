@@ -1,7 +1,7 @@
 using System.Buffers.Binary;
-using System.IO.Compression;
 using System.Security.Cryptography;
 using RendaZo.Core;
+using ZstdSharp;
 
 namespace RendaZo.Formats.Dsim;
 
@@ -10,7 +10,7 @@ internal sealed class DsimHeader
 {
     public const int Size = 48;
     public const byte Version = 1;
-    public const byte FlagDeflate = 1;
+    public const byte FlagZstd = 1;
     public const byte FlagAesGcm = 2;
     /// <summary>Raw bytes per file record.</summary>
     public const int ChunkSize = 64 * 1024;
@@ -24,7 +24,7 @@ internal sealed class DsimHeader
     public long IndexOffset { get; set; }
     public byte[] Salt { get; init; } = new byte[16];
 
-    public bool Deflated => (Flags & FlagDeflate) != 0;
+    public bool Zstd => (Flags & FlagZstd) != 0;
     public bool Encrypted => (Flags & FlagAesGcm) != 0;
 
     public byte[] ToBytes()
@@ -61,7 +61,7 @@ internal sealed class DsimHeader
     }
 }
 
-/// <summary>Turns raw record bytes into stored ones and back: deflate, then AES-GCM.</summary>
+/// <summary>Turns raw record bytes into stored ones and back: zstd, then AES-GCM.</summary>
 internal sealed class DsimCodec
 {
     private const int NonceSize = 12;
@@ -69,12 +69,12 @@ internal sealed class DsimCodec
     /// <summary>OWASP's current advice for PBKDF2-HMAC-SHA256.</summary>
     public const int DefaultRounds = 600_000;
 
-    private readonly bool _deflate;
+    private readonly bool _zstd;
     private readonly byte[]? _key;
 
     public DsimCodec(DsimHeader header, string? password)
     {
-        _deflate = header.Deflated;
+        _zstd = header.Zstd;
         if (header.Encrypted)
             _key = Rfc2898DeriveBytes.Pbkdf2(password!, header.Salt, header.Rounds, HashAlgorithmName.SHA256, 32);
     }
@@ -82,12 +82,10 @@ internal sealed class DsimCodec
     public byte[] Seal(ReadOnlySpan<byte> raw, long offset)
     {
         var plain = raw.ToArray();
-        if (_deflate)
+        if (_zstd)
         {
-            var packed = new MemoryStream();
-            using (var deflate = new DeflateStream(packed, CompressionLevel.Optimal, leaveOpen: true))
-                deflate.Write(raw);
-            plain = packed.ToArray();
+            using var zstd = new Compressor();
+            plain = zstd.Wrap(raw).ToArray();
         }
         if (_key is null) return plain;
 
@@ -122,15 +120,13 @@ internal sealed class DsimCodec
                 throw new ImageFormatException("The password is wrong, or the DSIM image is damaged.", ex);
             }
         }
-        if (!_deflate) return plain;
+        if (!_zstd) return plain;
         try
         {
-            using var deflate = new DeflateStream(new MemoryStream(plain), CompressionMode.Decompress);
-            var raw = new MemoryStream();
-            deflate.CopyTo(raw);
-            return raw.ToArray();
+            using var zstd = new Decompressor();
+            return zstd.Unwrap(plain).ToArray();
         }
-        catch (InvalidDataException ex)
+        catch (ZstdException ex)
         {
             throw new ImageFormatException("The DSIM image is damaged.", ex);
         }

@@ -1,11 +1,11 @@
 // DSIM, RendaZo's own image container. All numbers are little-endian.
 //
 //   Header (48 bytes, at the start of the first file):
-//     0  "DSIM"          4  version (1)     5  flags (1 = deflate, 2 = AES-256-GCM)   6  reserved (2)
+//     0  "DSIM"          4  version (1)     5  flags (1 = zstd, 2 = AES-256-GCM)      6  reserved (2)
 //     8  volume count    12 PBKDF2 rounds   16 volume size (0 = one file)
 //     24 index offset (0 while unfinished)  32 salt (16 bytes, zero without a password)
 //   Records, one after another: [int32 length][stored bytes]. Each file is cut into 64 KiB
-//     chunks, one record each; an empty file has none. Stored bytes are the chunk deflated (flag 1)
+//     chunks, one record each; an empty file has none. Stored bytes are the chunk zstd-compressed (flag 1)
 //     and then sealed with AES-GCM as nonce (12) | tag (16) | ciphertext (flag 2), the record's
 //     offset being the associated data, so a record moved elsewhere fails to open.
 //   Index: the last record, made the same way from the label, the entry count and per entry its

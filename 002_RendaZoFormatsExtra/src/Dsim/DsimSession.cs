@@ -44,7 +44,7 @@ internal sealed class DsimSession : IImageSession
 
         var files = entries.Count(entry => !entry.IsDirectory);
         var notes = new List<string> { $"{files} file(s)" };
-        if (header.Deflated) notes.Add("deflate");
+        if (header.Zstd) notes.Add("zstd");
         if (header.Encrypted) notes.Add("AES-256-GCM");
         if (header.VolumeCount > 1) notes.Add($"{header.VolumeCount} volumes");
         Info = new ImageInfo

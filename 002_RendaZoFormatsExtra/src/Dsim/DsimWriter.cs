@@ -36,7 +36,7 @@ internal static class DsimWriter
         var encrypted = !string.IsNullOrEmpty(request.Password);
         var header = new DsimHeader
         {
-            Flags = (byte)((request.Compress ? DsimHeader.FlagDeflate : 0) | (encrypted ? DsimHeader.FlagAesGcm : 0)),
+            Flags = (byte)((request.Compress ? DsimHeader.FlagZstd : 0) | (encrypted ? DsimHeader.FlagAesGcm : 0)),
             Rounds = encrypted ? DsimCodec.DefaultRounds : 0,
             VolumeSize = request.VolumeSize,
             Salt = encrypted ? RandomNumberGenerator.GetBytes(16) : new byte[16]
