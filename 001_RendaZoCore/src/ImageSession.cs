@@ -58,7 +58,7 @@ public static class ImageSessionExtensions
             context.Report(total == 0 ? 0 : copied * 100.0 / total, JobMessages.Extracting(file.FullPath), copied, total);
             using var stream = file.OpenRead();
             StreamCopy.CopyToFile(stream, output, file.Size,
-                new SliceJobContext(context, copied, total, file.FullPath), JobMessages.Extracting(file.FullPath));
+                new SliceJobContext(context, copied, total, JobMessages.Extracting(file.FullPath)), JobMessages.Extracting(file.FullPath));
             // Advanced only after a file completes, so the next slice starts its offset from here.
             copied += file.Size;
         }
@@ -305,8 +305,8 @@ public sealed class JobScheduler
         // Listed before the work starts, so observers see the job even if it finishes at once.
         lock (_gate) _jobs.Add(job);
         JobsChanged?.Invoke(this, EventArgs.Empty);
-        // If the token is already cancelled before scheduling, the delegate never runs and the job
-        // keeps its initial status.
+        // The delegate always runs, so a job cancelled before the pool starts it still ends as
+        // Canceled, without running its work.
         _ = Task.Run(async () =>
         {
             var context = new SchedulerJobContext(job);
@@ -314,6 +314,7 @@ public sealed class JobScheduler
             job.Status = JobStatus.Running;
             try
             {
+                context.ThrowIfCancellationRequested();
                 await work(context).ConfigureAwait(false);
                 job.Update(100, JobMessages.Done, job.BytesDone, job.BytesTotal);
                 job.Status = JobStatus.Succeeded;
@@ -337,7 +338,7 @@ public sealed class JobScheduler
                 // failure.
                 JobsChanged?.Invoke(this, EventArgs.Empty);
             }
-        }, cancellation.Token);
+        });
         return job;
     }
 

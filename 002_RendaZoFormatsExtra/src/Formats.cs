@@ -29,9 +29,11 @@ public sealed class PhysicalDiskFormat : IImageFormat
         }
         catch
         {
-            // Close the stream here only if the disk was never built. A built disk has already
-            // wrapped the stream in its content stream with Ownership.Dispose.
+            // Close the stream itself only if the disk was never built. A built disk has already
+            // wrapped the stream in its content stream with Ownership.Dispose, so disposing the
+            // disk closes it.
             if (disk is null) stream.Dispose();
+            else disk.Dispose();
             throw;
         }
     }

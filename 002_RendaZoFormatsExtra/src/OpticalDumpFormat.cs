@@ -299,8 +299,8 @@ public static class OpticalLayoutDetector
         int[] sizes = [2048, 2352, 2448];
         foreach (var size in sizes)
         {
-            // Only the 2352-byte size probes at user offset 16; the others probe at offset 0.
-            var offset = size == 2352 ? 16 : 0;
+            // The raw sizes (2352 and 2448) probe at user offset 16; 2048 probes at offset 0.
+            var offset = size == 2048 ? 0 : 16;
 
             // Track 1 sits at the start of the image, so a shallow scan finds it without
             // mistaking tail cruft for an earlier track.

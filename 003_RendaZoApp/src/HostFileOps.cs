@@ -134,9 +134,10 @@ internal static class HostFileOps
             else
                 File.Move(source, dest);
         }
-        catch (IOException)
+        catch (IOException) when (!string.Equals(Path.GetPathRoot(Path.GetFullPath(source)), Path.GetPathRoot(Path.GetFullPath(dest)), StringComparison.OrdinalIgnoreCase))
         {
-            // Cross-volume: copy + delete.
+            // Cross-volume: copy + delete. On the same volume the error (a locked file, say) is
+            // the move's own and is rethrown.
             if (Directory.Exists(source))
             {
                 CopyDirectory(source, dest);
@@ -150,13 +151,17 @@ internal static class HostFileOps
         }
     }
 
-    private static void CopyDirectory(string source, string dest)
+    private static void CopyDirectory(string source, string dest, string? copyRoot = null)
     {
+        // A folder pasted into itself or one of its subfolders puts the copy inside the source;
+        // the copy's own root is skipped so it is not listed and copied again.
+        copyRoot ??= Path.GetFullPath(dest);
         Directory.CreateDirectory(dest);
         foreach (var file in Directory.GetFiles(source))
             File.Copy(file, Path.Combine(dest, Path.GetFileName(file)), overwrite: false);
         foreach (var directory in Directory.GetDirectories(source))
-            CopyDirectory(directory, Path.Combine(dest, Path.GetFileName(directory)));
+            if (!string.Equals(Path.GetFullPath(directory), copyRoot, StringComparison.OrdinalIgnoreCase))
+                CopyDirectory(directory, Path.Combine(dest, Path.GetFileName(directory)), copyRoot);
     }
 
     /// <summary>

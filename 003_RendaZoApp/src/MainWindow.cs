@@ -179,7 +179,12 @@ public partial class MainWindow
         if (HostList.SelectedItem is FileRow { IsDirectory: false } row)
         {
             OpenImage(row.FullPath);
-            Mount_Click(sender, e);
+            // A cancelled unsaved prompt, a save that runs first or a failed open leaves another
+            // image open; that one is not mounted.
+            if (ImageOutput.SamePath(_session?.SourcePath, row.FullPath))
+            {
+                Mount_Click(sender, e);
+            }
         }
     }
 
@@ -1401,9 +1406,11 @@ public partial class MainWindow
 
     private void LoadImage(string path)
     {
+        // The open image stays open until the new one has opened, so a failed or cancelled open
+        // leaves it as it was.
+        var previous = _session;
         try
         {
-            _session?.Dispose();
             var format = _registry.Require(path);
             try
             {
@@ -1425,6 +1432,7 @@ public partial class MainWindow
                     throw;
                 }
             }
+            previous?.Dispose();
             _composition = new ImageComposition(_session);
             _imagePath = "/";
             if (!OpticalDevicePath.TryNormalize(path, out _, out _))
@@ -1437,7 +1445,6 @@ public partial class MainWindow
         }
         catch (Exception ex)
         {
-            _session = null;
             Alert(ex.Message, MessageBoxImage.Error);
         }
     }
@@ -1519,9 +1526,6 @@ public partial class MainWindow
     {
         dest = Path.GetFullPath(dest);
         var staging = ImageOutput.StagingPath(dest);
-        _saveDest = dest;
-        _saveStaging = staging;
-        _reloadWithoutPrompt = reloadWithoutPrompt;
         var composition = _composition;
         RunJob(jobName ?? L.T("Job.SaveImage"), job =>
         {
@@ -1556,7 +1560,15 @@ public partial class MainWindow
                 ImageOutput.TryDelete(staging);
                 throw;
             }
-        }, FinishImageWrite);
+        }, () =>
+        {
+            // Each write finishes with its own destination and staging file, even when another
+            // write started meanwhile.
+            _saveDest = dest;
+            _saveStaging = staging;
+            _reloadWithoutPrompt = reloadWithoutPrompt;
+            FinishImageWrite();
+        });
         return true;
     }
 
@@ -1735,8 +1747,9 @@ public partial class MainWindow
 
     private void NewData_Click(object sender, RoutedEventArgs e)
     {
+        var previous = _composition;
         NewImage_Click(sender, e);
-        if (_composition is not null)
+        if (_composition is not null && !ReferenceEquals(_composition, previous))
         {
             _composition.UseJoliet = true;
             _composition.UseUdf = false;
@@ -1745,8 +1758,9 @@ public partial class MainWindow
 
     private void NewUdf_Click(object sender, RoutedEventArgs e)
     {
+        var previous = _composition;
         NewImage_Click(sender, e);
-        if (_composition is not null)
+        if (_composition is not null && !ReferenceEquals(_composition, previous))
         {
             _composition.UseUdf = true;
             _composition.UseJoliet = true;
@@ -1948,7 +1962,7 @@ public partial class MainWindow
         }
         var root = drive.TrimEnd('\\') + "\\";
         var dest = dialog.FileName;
-        StartImageWrite(dest, new ImageCreateRequest { VolumeLabel = "USB", Items = HostDirectoryEntry.Collect(root).ToArray() }, L.T("Job.UsbImage"));
+        StartImageWrite(dest, new ImageCreateRequest { VolumeLabel = "USB", Items = HostDirectoryEntry.Collect(root).ToArray() }, L.T("Job.UsbImage"), reloadWithoutPrompt: false);
     }
 
     private void ImageToUsb_Click(object sender, RoutedEventArgs e) => UsbJob(bootable: true);
@@ -2380,7 +2394,8 @@ public partial class MainWindow
             var rows = new List<FileRow>();
             try
             {
-                foreach (var full in Directory.EnumerateFileSystemEntries(root, "*", SearchOption.AllDirectories))
+                foreach (var full in Directory.EnumerateFileSystemEntries(root, "*",
+                    new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }))
                 {
                     token.ThrowIfCancellationRequested();
                     var name = Path.GetFileName(full);
@@ -3267,7 +3282,7 @@ public partial class MainWindow
 
     protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
     {
-        if (!_forceClose && AppSettings.Current.ShowTrayIcon && AppSettings.Current.MinimizeToTray)
+        if (!_forceClose && !_allowClose && AppSettings.Current.ShowTrayIcon && AppSettings.Current.MinimizeToTray)
         {
             e.Cancel = true;
             _tray?.HideWindow();

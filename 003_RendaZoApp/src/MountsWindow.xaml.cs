@@ -24,7 +24,7 @@ public partial class MountsWindow : Window
     private void Reload()
     {
         // With no sessions the list shows one placeholder record whose Source is the localized
-        // empty text and whose DriveLetter is unset, so Open ignores it.
+        // empty text and whose DriveLetter and MountedPath are unset, so Open and Unmount ignore it.
         MountList.ItemsSource = _mounter.Sessions.ToList();
         if (MountList.Items.Count == 0)
             MountList.ItemsSource = new[] { new MountRecord { Source = L.T("Mounts.Empty") } };
@@ -42,9 +42,8 @@ public partial class MountsWindow : Window
 
     private void Unmount_Click(object sender, RoutedEventArgs e)
     {
-        // The placeholder row passes this check because its Source holds text, so Dismount
-        // receives that text.
-        if (MountList.SelectedItem is not MountRecord record || string.IsNullOrEmpty(record.Source))
+        // Every mounted record has a mounted path; the placeholder row has none, so it is ignored.
+        if (MountList.SelectedItem is not MountRecord record || string.IsNullOrEmpty(record.Source) || string.IsNullOrEmpty(record.MountedPath))
             return;
         try
         {

@@ -61,7 +61,7 @@ public partial class SectorTestWindow : Window
             // flooded by a call per sector.
             if(i%64==0 || i+1==total)
             {
-                double percent=i*100.0/total;
+                double percent=(i+1)*100.0/total;
                 var elapsed=DateTime.UtcNow-started;
                 Dispatcher.Invoke(()=>{
                     Progress.Value=percent;

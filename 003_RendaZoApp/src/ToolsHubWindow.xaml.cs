@@ -32,6 +32,8 @@ public partial class ToolsHubWindow : Window
 
 	private int? _lastSector;
 
+	private string? _attachedVhd;
+
 	public ToolsHubWindow(JobScheduler jobs, string? imagePath, ImageInfo? info)
 	{
 		InitializeComponent();
@@ -387,6 +389,7 @@ public partial class ToolsHubWindow : Window
 		try
 		{
 			_vhd.Attach(path);
+			_attachedVhd = path;
 			Alert(L.T("Tools.VhdAttached"));
 		}
 		catch (Exception ex)
@@ -397,8 +400,8 @@ public partial class ToolsHubWindow : Window
 
 	private void DetachVhd_Click(object sender, RoutedEventArgs e)
 	{
-		// Detach always targets the open image, even if Attach used a file picked from the dialog.
-		string? path = _imagePath;
+		// Detach targets the disk that Attach attached last, else the open image.
+		string? path = _attachedVhd ?? _imagePath;
 		if (string.IsNullOrWhiteSpace(path))
 		{
 			return;
@@ -407,6 +410,7 @@ public partial class ToolsHubWindow : Window
 		try
 		{
 			_vhd.Detach(path);
+			_attachedVhd = null;
 			Alert(L.T("Tools.VhdDetached"));
 		}
 		catch (Exception ex)

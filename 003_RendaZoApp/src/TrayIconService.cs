@@ -148,6 +148,7 @@ internal sealed class TrayIconService : IDisposable
         if (_icon is not null)
         {
             _icon.Visible = false;
+            _icon.ContextMenuStrip?.Dispose();
             _icon.Dispose();
             _icon = null;
         }

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Text;
 using System.Text.Json;
@@ -14,6 +15,9 @@ namespace RendaZo.Mount.Windows;
 public sealed class WindowsIsoMounter : IIsoMounter
 {
     private const string StorageNamespace = @"root/Microsoft/Windows/Storage";
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern uint QueryDosDevice(string deviceName, StringBuilder targetPath, int max);
 
     public MountResult Mount(string isoPath, string? preferredLetter = null)
     {
@@ -31,7 +35,7 @@ public sealed class WindowsIsoMounter : IIsoMounter
 
         // Snapshot optical drive letters before mounting so the new one can be found by difference
         // if listing cannot report it.
-        var before = CurrentCdLetters();
+        var before = CurrentCdLetters().ToList();
         try
         {
             MountWithCim(fullPath);
@@ -218,6 +222,8 @@ public sealed class WindowsIsoMounter : IIsoMounter
         {
             return null;
         }
+        // The image's device, such as "\\.\CDROM1", is the one a letter maps to ("\Device\CdRom1").
+        var device = "\\" + devicePath.TrimEnd('\\').Split('\\')[^1];
         var candidates = DriveInfo.GetDrives().Where(d => d.DriveType == DriveType.CDRom);
         foreach (var drive in candidates)
         {
@@ -225,7 +231,10 @@ public sealed class WindowsIsoMounter : IIsoMounter
             // failing the lookup.
             try
             {
-                if (drive.IsReady)
+                var target = new StringBuilder(260);
+                if (drive.IsReady
+                    && QueryDosDevice(drive.Name.TrimEnd('\\'), target, target.Capacity) != 0
+                    && target.ToString().EndsWith(device, StringComparison.OrdinalIgnoreCase))
                 {
                     return NormalizeLetter(drive.Name);
                 }

@@ -44,7 +44,7 @@ public sealed class Localizer : INotifyPropertyChanged
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Item[]"));
         LanguageChanged?.Invoke(this, EventArgs.Empty);
     }
-    public IReadOnlyDictionary<string, string> TableFor(string code) => Tables[Resolve(code) ?? "en"];
+    public IReadOnlyDictionary<string, string> TableFor(string code) => Tables.TryGetValue(Resolve(code) ?? "en", out var table) ? table : Tables["en"];
     public static string Detect(System.Globalization.CultureInfo? culture = null)
     {
         culture ??= System.Globalization.CultureInfo.CurrentUICulture;

@@ -117,6 +117,10 @@ public sealed class ImapiBurner
             // if.
             if (reader.MediaHeuristicallyBlank == true)
             {
+                // The catch below passes this exception through, so the COM objects are released
+                // here.
+                Marshal.FinalReleaseComObject(reader);
+                Marshal.FinalReleaseComObject(recorder);
                 throw new ImageFormatException("The disc is blank.");
             }
             // Both COM objects are released before the raw copy, so no IMAPI2 object stays alive

@@ -42,7 +42,11 @@ public static class MountCache
             if (IsoSignature.LooksLikeIso(sourcePath))
             {
                 job.OrNull().Report(20, JobMessages.ConvertForMount);
-                File.Copy(sourcePath, output, overwrite: true);
+                // The copy goes through the part file too, so a failed or interrupted copy never
+                // leaves a truncated file that the check above would accept.
+                var copy = Path.ChangeExtension(output, ".part.iso");
+                File.Copy(sourcePath, copy, overwrite: true);
+                File.Move(copy, output, overwrite: true);
                 return output;
             }
             // Conversion writes to <hash>.part.iso and is moved into place only on success, so a

@@ -69,7 +69,9 @@ public sealed class UniversalMounter
         var record = MountSessionStore.Find(pathOrLetter);
         if (record is not null)
         {
-            if (TryDismount(record)) MountSessionStore.Remove(record.Source);
+            // A failed dismount keeps the record and is reported to the caller.
+            if (!TryDismount(record)) throw new ImageFormatException($"Could not dismount '{record.Source}'.");
+            MountSessionStore.Remove(record.Source);
             return;
         }
         // With no record, the backend is picked from the extension alone.
@@ -83,7 +85,7 @@ public sealed class UniversalMounter
     {
         try
         {
-            if (record.Backend is "wincdemu" or "imdisk") ExternalVirtualDrive.TryUnmount(record);
+            if (record.Backend is "wincdemu" or "imdisk") return ExternalVirtualDrive.TryUnmount(record);
             else if (record.Backend == "vhd") _vhd.Detach(record.Source);
             else _iso.Dismount(string.IsNullOrEmpty(record.DriveLetter) ? record.MountedPath : record.DriveLetter);
             return true;

@@ -78,19 +78,19 @@ public sealed class UsbWriter
         var target = driveLetter.TrimEnd('\\') + "\\";
         string wim = isoOrWim;
         string? temp = null;
-        if (Path.GetExtension(isoOrWim).Equals(".iso", StringComparison.OrdinalIgnoreCase))
-        {
-            ctx.Report(5, JobMessages.ExtractWim);
-            using var iso = Formats.Iso.IsoImageSession.Open(isoOrWim);
-            // install.wim is preferred; install.esd is the fallback.
-            var install = iso.Find("/sources/install.wim") ?? iso.Find("/sources/install.esd") ?? throw new ImageFormatException("The ISO does not contain sources\\install.wim or install.esd.");
-            temp = Path.Combine(Path.GetTempPath(), "rendazo-" + Guid.NewGuid().ToString("n") + Path.GetExtension(install.Name));
-            using var stream = install.OpenRead();
-            StreamCopy.CopyToFile(stream, temp, install.Size, ctx, "Extracting Windows image");
-            wim = temp;
-        }
         try
         {
+            if (Path.GetExtension(isoOrWim).Equals(".iso", StringComparison.OrdinalIgnoreCase))
+            {
+                ctx.Report(5, JobMessages.ExtractWim);
+                using var iso = Formats.Iso.IsoImageSession.Open(isoOrWim);
+                // install.wim is preferred; install.esd is the fallback.
+                var install = iso.Find("/sources/install.wim") ?? iso.Find("/sources/install.esd") ?? throw new ImageFormatException("The ISO does not contain sources\\install.wim or install.esd.");
+                temp = Path.Combine(Path.GetTempPath(), "rendazo-" + Guid.NewGuid().ToString("n") + Path.GetExtension(install.Name));
+                using var stream = install.OpenRead();
+                StreamCopy.CopyToFile(stream, temp, install.Size, ctx, "Extracting Windows image");
+                wim = temp;
+            }
             ctx.Report(30, JobMessages.FormatNtfs);
             FormatVolume(driveLetter, "NTFS", "WINDOWS");
             ctx.Report(40, JobMessages.ApplyDism);
@@ -105,8 +105,8 @@ public sealed class UsbWriter
         }
         finally
         {
-            // The extracted temp image is deleted even when formatting or DISM fails; a failed
-            // delete is ignored.
+            // The extracted temp image is deleted even when extraction, formatting or DISM fails
+            // or is cancelled; a failed delete is ignored.
             if (temp is not null) try { File.Delete(temp); } catch { }
         }
     }

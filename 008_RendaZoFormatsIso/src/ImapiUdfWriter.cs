@@ -117,9 +117,9 @@ internal static class ImapiUdfWriter
             ?? throw new ImageFormatException("IMAPI2 boot options are not available.");
         dynamic bootOptions = Activator.CreateInstance(bootOptionsType)
             ?? throw new ImageFormatException("Failed to create IMAPI2 boot options.");
-        // The boot file stream is closed when this method returns, after AssignBootImage has been
-        // called.
-        using var stream = File.OpenRead(bootImagePath);
+        // IMAPI reads the boot stream later, in CreateResultImage, so the boot file is read into
+        // memory rather than through a file stream that closes when this method returns.
+        var stream = new MemoryStream(File.ReadAllBytes(bootImagePath));
         bootOptions.AssignBootImage(new ManagedIStream(stream));
         // Emulation 0 is no-emulation boot.
         bootOptions.Emulation = 0; // no emulation

@@ -23,6 +23,7 @@ public sealed class IsoImageFormat : IImageFormat
         // The extension is not trusted; the volume descriptor signatures decide.
         try { return IsoProbe.HasSignature(path); }
         catch (IOException) { return false; }
+        catch (UnauthorizedAccessException) { return false; }
     }
 
     public IImageSession Open(string path) => IsoImageSession.Open(path);

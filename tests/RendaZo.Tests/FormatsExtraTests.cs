@@ -8,14 +8,17 @@ namespace RendaZo.Tests;
 
 public class FormatsExtraTests
 {
-    /// <summary>Each 2048-byte sector wrapped as a MODE1/2352 sector: sync, header, data, zeroed EDC/ECC.</summary>
-    internal static byte[] RawMode1(byte[] iso, int leadingSectors = 0)
+    /// <summary>
+    /// Each 2048-byte sector wrapped as a MODE1/2352 sector: sync, header, data, zeroed EDC/ECC;
+    /// a 2448-byte sector adds zeroed subchannel bytes.
+    /// </summary>
+    internal static byte[] RawMode1(byte[] iso, int leadingSectors = 0, int sectorSize = 2352)
     {
         var sectors = iso.Length / 2048;
-        var raw = new byte[(leadingSectors + sectors) * 2352L];
+        var raw = new byte[(leadingSectors + sectors) * (long)sectorSize];
         for (var i = 0; i < sectors; i++)
         {
-            var sector = raw.AsSpan((leadingSectors + i) * 2352, 2352);
+            var sector = raw.AsSpan((leadingSectors + i) * sectorSize, sectorSize);
             sector[1..11].Fill(0xFF);
             var msf = i + 150;
             sector[12] = Bcd(msf / 75 / 60);
@@ -38,18 +41,19 @@ public class FormatsExtraTests
         File.WriteAllBytes(files.PathOf("raw.img"), RawMode1(iso));
         // A header of whole raw sectors before the track, found by the scan.
         File.WriteAllBytes(files.PathOf("headed.nrg"), RawMode1(iso, leadingSectors: 150));
+        File.WriteAllBytes(files.PathOf("headed2448.nrg"), RawMode1(iso, leadingSectors: 150, sectorSize: 2448));
         File.WriteAllBytes(files.PathOf("clone.img"), RawMode1(iso));
         File.WriteAllText(files.PathOf("clone.ccd"), "[CloneCD]\nVersion=3\n");
         var registry = TestFiles.Registry();
 
-        foreach (var name in new[] { "raw.img", "headed.nrg", "clone.ccd" })
+        foreach (var (name, size) in new[] { ("raw.img", 2352), ("headed.nrg", 2352), ("clone.ccd", 2352), ("headed2448.nrg", 2448) })
         {
             var path = files.PathOf(name);
             using (var session = registry.Require(path).Open(path))
             {
                 Assert.Equal("Optical dump", session.FormatName);
                 Assert.Equal("TESTDISC", session.Info.VolumeLabel);
-                Assert.Equal("Cooked MODE1 from 2352-byte sectors (user +16).", session.Info.Notes);
+                Assert.Equal($"Cooked MODE1 from {size}-byte sectors (user +16).", session.Info.Notes);
                 TestFiles.SameFiles(expected, TestFiles.ImageFiles(session.Root));
                 session.Extract("/docs", files.PathOf("out-" + name));
                 TestFiles.SameFiles(TestFiles.HostFiles(files.PathOf("src", "docs")), TestFiles.HostFiles(files.PathOf("out-" + name)));

@@ -68,6 +68,23 @@ public class MediaTests
     }
 
     [Fact]
+    public void A_failed_dismount_keeps_its_record_and_is_reported()
+    {
+        using var files = new TestFiles();
+        MountSessionStore.Clear();
+        var mounter = new UniversalMounter();
+        // Here no external virtual drive is installed, and the Windows dismount fails.
+        foreach (var backend in new[] { "wincdemu", "windows" })
+        {
+            var source = files.PathOf(backend + ".iso");
+            MountSessionStore.Add(new MountRecord { Source = source, MountedPath = source, Backend = backend });
+            Assert.Throws<ImageFormatException>(() => mounter.Dismount(source));
+            Assert.NotNull(MountSessionStore.Find(source));
+        }
+        MountSessionStore.Clear();
+    }
+
+    [Fact]
     public void Blank_floppy_is_an_empty_fat12_volume_that_takes_files()
     {
         using var files = new TestFiles();

@@ -34,6 +34,7 @@ public sealed class BinCueImageFormat : IImageFormat
         }
         catch (ImageFormatException) { return false; }
         catch (IOException) { return false; }
+        catch (UnauthorizedAccessException) { return false; }
     }
 
     public IImageSession Open(string path) => OpenTrack(path);

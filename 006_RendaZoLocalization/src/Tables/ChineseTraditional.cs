@@ -221,7 +221,7 @@ internal static class ChineseTraditional
 + "Cli.MountedAs=已掛載 {0} -> {1}\n"
 + "Cli.NotFound=找不到「{0}」。\n"
 + "Cli.Help=RendaZo — 光碟映像工作台\\n\\n用法:\\n  rendazo list <image> [path] [-r]\\n  rendazo extract <image> [path] -o <directory>\\n  rendazo create -o <output.iso|.dsim|.cue> [--label NAME] [--udf] [--no-joliet] [--boot FILE] [--password X] [--split-mb N] [--no-compress] [--raw] [--add HOST[:IMAGEPATH]] [HOST...]\\n  rendazo convert <input> -o <output.iso|.dsim|.cue> [--raw]\\n  rendazo mount <image> [--letter X]\\n  rendazo unmount <image|letter|all>\\n  rendazo hash <image> <path>\\n  rendazo usb <iso> --drive E: [--format]\\n  rendazo burn <iso> [--simulate] [--drive NAME]\\n  rendazo dism info <wim>\\n"
-+ "          rendazo --lang <en|zh-Hans|zh-Hant|ja|ko|de|fr|es|pt-BR|ru> <command>\n"
++ "  rendazo --lang <en|zh-Hans|zh-Hant|ja|ko|de|fr|es|pt-BR|ru> <command>\n"
 + "Bool.Yes=是\n"
 + "Bool.No=否\n"
 + "Progress.Done=完成\n"

@@ -218,7 +218,7 @@ internal static class French
         Cli.Mounted={0} monté
         Cli.MountedAs={0} monté -> {1}
         Cli.NotFound='{0}' est introuvable.
-        Cli.Help=RendaZo — atelier d'images disque\n\nUtilisation :\n  rendazo list <image> [path] [-r]\n  rendazo extract <image> [path] -o <directory>\n  rendazo create -o <output.iso|.dsim|.cue> [--label NAME] [--udf] [--no-joliet] [--boot FILE] [--password X] [--split-mb N] [--no-compress] [--raw] [--add HOST[:IMAGEPATH]] [HOST...]\n  rendazo convert <input> -o <output.iso|.dsim|.cue> [--raw]\n  rendazo mount <image> [--letter X]\n  rendazo unmount <image|letter|all>\n  rendazo hash <image> <path>\n  rendazo usb <iso> --drive E: [--format]\n  rendazo burn <iso> [--simulate] [--drive NAME]\n  rendazo dism info <wim>\n          rendazo --lang <en|zh-Hans|zh-Hant|ja|ko|de|fr|es|pt-BR|ru> <command>
+        Cli.Help=RendaZo — atelier d'images disque\n\nUtilisation :\n  rendazo list <image> [path] [-r]\n  rendazo extract <image> [path] -o <directory>\n  rendazo create -o <output.iso|.dsim|.cue> [--label NAME] [--udf] [--no-joliet] [--boot FILE] [--password X] [--split-mb N] [--no-compress] [--raw] [--add HOST[:IMAGEPATH]] [HOST...]\n  rendazo convert <input> -o <output.iso|.dsim|.cue> [--raw]\n  rendazo mount <image> [--letter X]\n  rendazo unmount <image|letter|all>\n  rendazo hash <image> <path>\n  rendazo usb <iso> --drive E: [--format]\n  rendazo burn <iso> [--simulate] [--drive NAME]\n  rendazo dism info <wim>\n  rendazo --lang <en|zh-Hans|zh-Hant|ja|ko|de|fr|es|pt-BR|ru> <command>
         Bool.Yes=Oui
         Bool.No=Non
         Progress.Done=Terminé

@@ -221,7 +221,7 @@ internal static class Spanish
         Cli.Mounted={0} montada
         Cli.MountedAs={0} montada -> {1}
         Cli.NotFound=No se encontró '{0}'.
-        Cli.Help=RendaZo — banco de trabajo de imágenes de disco\n\nUso:\n  rendazo list <image> [path] [-r]\n  rendazo extract <image> [path] -o <directory>\n  rendazo create -o <output.iso|.dsim|.cue> [--label NAME] [--udf] [--no-joliet] [--boot FILE] [--password X] [--split-mb N] [--no-compress] [--raw] [--add HOST[:IMAGEPATH]] [HOST...]\n  rendazo convert <input> -o <output.iso|.dsim|.cue> [--raw]\n  rendazo mount <image> [--letter X]\n  rendazo unmount <image|letter|all>\n  rendazo hash <image> <path>\n  rendazo usb <iso> --drive E: [--format]\n  rendazo burn <iso> [--simulate] [--drive NAME]\n  rendazo dism info <wim>\n          rendazo --lang <en|zh-Hans|zh-Hant|ja|ko|de|fr|es|pt-BR|ru> <command>
+        Cli.Help=RendaZo — banco de trabajo de imágenes de disco\n\nUso:\n  rendazo list <image> [path] [-r]\n  rendazo extract <image> [path] -o <directory>\n  rendazo create -o <output.iso|.dsim|.cue> [--label NAME] [--udf] [--no-joliet] [--boot FILE] [--password X] [--split-mb N] [--no-compress] [--raw] [--add HOST[:IMAGEPATH]] [HOST...]\n  rendazo convert <input> -o <output.iso|.dsim|.cue> [--raw]\n  rendazo mount <image> [--letter X]\n  rendazo unmount <image|letter|all>\n  rendazo hash <image> <path>\n  rendazo usb <iso> --drive E: [--format]\n  rendazo burn <iso> [--simulate] [--drive NAME]\n  rendazo dism info <wim>\n  rendazo --lang <en|zh-Hans|zh-Hant|ja|ko|de|fr|es|pt-BR|ru> <command>
         Bool.Yes=Sí
         Bool.No=No
         Progress.Done=Hecho
