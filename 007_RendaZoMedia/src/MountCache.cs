@@ -39,20 +39,18 @@ public static class MountCache
                 return output;
             }
             Directory.CreateDirectory(Root);
+            // A copy or conversion writes to <hash>.part.iso and is moved into place only on
+            // success, so a failed or interrupted one never leaves a file that the check above
+            // would accept. The part file still ends in .iso, so a rebuilding convert finds the
+            // ISO writer for it.
+            var part = Path.ChangeExtension(output, ".part.iso");
             if (IsoSignature.LooksLikeIso(sourcePath))
             {
                 job.OrNull().Report(20, JobMessages.ConvertForMount);
-                // The copy goes through the part file too, so a failed or interrupted copy never
-                // leaves a truncated file that the check above would accept.
-                var copy = Path.ChangeExtension(output, ".part.iso");
-                File.Copy(sourcePath, copy, overwrite: true);
-                File.Move(copy, output, overwrite: true);
+                File.Copy(sourcePath, part, overwrite: true);
+                File.Move(part, output, overwrite: true);
                 return output;
             }
-            // Conversion writes to <hash>.part.iso and is moved into place only on success, so a
-            // failed or interrupted convert never leaves a file that the check above would accept.
-            // The part file still ends in .iso, so a rebuilding convert finds the ISO writer for it.
-            var part = Path.ChangeExtension(output, ".part.iso");
             if (File.Exists(part)) File.Delete(part);
             convert(sourcePath, part, job);
             File.Move(part, output, overwrite: true);
