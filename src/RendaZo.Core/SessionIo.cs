@@ -43,7 +43,7 @@ public static class SessionIo
     {
         // Negative means unbounded; zero copies nothing.
         var remaining = maxBytes < 0 ? long.MaxValue : maxBytes;
-        var buffer = new byte[64 * 1024];
+        var buffer = new byte[StreamCopy.BufferSize];
         while (remaining > 0)
         {
             // The cast is safe because remaining is below the buffer length here.
