@@ -12,14 +12,14 @@ public static class ImageSessionExtensions
     private sealed class SliceJobContext : IJobContext
     {
         private readonly IJobContext _inner;
-        private readonly long _already;
+        private readonly long _copiedBefore;
         private readonly long _total;
         private readonly string _message;
 
-        public SliceJobContext(IJobContext inner, long already, long total, string message)
+        public SliceJobContext(IJobContext inner, long copiedBefore, long total, string message)
         {
             _inner = inner;
-            _already = already;
+            _copiedBefore = copiedBefore;
             _total = total;
             _message = message;
         }
@@ -28,7 +28,7 @@ public static class ImageSessionExtensions
 
         public void Report(double percent, string message, long bytesDone = 0, long bytesTotal = 0)
         {
-            var overall = _already + bytesDone;
+            var overall = _copiedBefore + bytesDone;
             // With a zero total the inner percentage passes through unchanged, avoiding division
             // by zero; the message is always the fixed one given at construction.
             _inner.Report(_total == 0 ? percent : overall * 100.0 / _total, _message, overall, _total);
