@@ -52,10 +52,9 @@ public static class DefaultCatalog
             // A BIN/CUE target from a source the BIN/CUE writer cannot take directly is rebuilt
             // from the opened image's contents.
             using var session = registry.Require(input).Open(input);
-            var comp = new ImageComposition(session);
             // The request is copied field by field so that RawMode12352 comes from the caller
             // rather than from the source image.
-            var cr = comp.ToCreateRequest();
+            var cr = new ImageComposition(session).ToCreateRequest();
             registry.RequireCreator(output).Create(output, new ImageCreateRequest
             {
                 VolumeLabel = cr.VolumeLabel,
@@ -97,8 +96,7 @@ public static class DefaultCatalog
         }
 
         using var src = registry.Require(input).Open(input);
-        var comp2 = new ImageComposition(src);
-        var cr2 = comp2.ToCreateRequest();
+        var cr2 = new ImageComposition(src).ToCreateRequest();
         registry.RequireCreator(output).Create(output, new ImageCreateRequest
         {
             VolumeLabel = cr2.VolumeLabel,
