@@ -28,9 +28,9 @@ public static class DefaultCatalog
     }
 
     /// <summary>
-    /// Routing depends only on the file extensions, checked in this order: a .cue or .bin target
-    /// wins first, then a .cue/.bin or optical dump source to ISO, then ISO-to-ISO, then a generic
-    /// rebuild.
+    /// Routing follows the file extensions, checked in this order: a .cue or .bin target wins first
+    /// (converted directly from an ISO or a source the BIN/CUE reader can open, rebuilt otherwise),
+    /// then a .cue/.bin or optical dump source to ISO, then ISO-to-ISO, then a generic rebuild.
     /// </summary>
     public static void Convert(ImageFormatRegistry registry, string input, string output, IJobContext? job,
         bool rawMode12352 = false)
