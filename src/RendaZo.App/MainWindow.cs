@@ -535,7 +535,7 @@ public partial class MainWindow
 
     private void HostList_DragOver(object sender, DragEventArgs e)
     {
-        e.Effects = e.Data.GetDataPresent("RendaZo.ImagePaths") || e.Data.GetDataPresent(DataFormats.FileDrop)
+        e.Effects = e.Data.GetDataPresent(HostFileOps.ImagePathsFormat) || e.Data.GetDataPresent(DataFormats.FileDrop)
             ? DragDropEffects.Copy
             : DragDropEffects.None;
         e.Handled = true;
@@ -544,8 +544,8 @@ public partial class MainWindow
     private void HostList_Drop(object sender, DragEventArgs e)
     {
         e.Handled = true;
-        if (e.Data.GetDataPresent("RendaZo.ImagePaths")
-            && e.Data.GetData("RendaZo.ImagePaths") is string[] imagePaths)
+        if (e.Data.GetDataPresent(HostFileOps.ImagePathsFormat)
+            && e.Data.GetData(HostFileOps.ImagePathsFormat) is string[] imagePaths)
         {
             ExtractPathsTo(imagePaths, _hostPath);
             return;
@@ -643,7 +643,7 @@ public partial class MainWindow
         }
         var paths = SelectedImageRows().Select(row => row.FullPath).ToArray();
         var data = new DataObject();
-        data.SetData("RendaZo.ImagePaths", paths);
+        data.SetData(HostFileOps.ImagePathsFormat, paths);
         DragDrop.DoDragDrop(ImageList, data, DragDropEffects.Copy);
     }
 
