@@ -2441,14 +2441,13 @@ public partial class MainWindow
 
     private void SearchImage(string query)
     {
-        var q = new ImageSearchQuery(
+        SearchImageInOpenImage(new ImageSearchQuery(
             Name: query,
             Text: "",
             Before: null,
             After: null,
             Recursive: true,
-            LookIn: "/");
-        SearchImageInOpenImage(q);
+            LookIn: "/"));
     }
 
     private void SearchImageInOpenImage(ImageSearchQuery query)
