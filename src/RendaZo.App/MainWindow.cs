@@ -2705,7 +2705,7 @@ public partial class MainWindow
         }
         else if (_composition is not null)
         {
-            ImageInfoText.Text = L.T("Menu.NewImage") + "  " + _composition!.VolumeLabel;
+            ImageInfoText.Text = L.T("Menu.NewImage") + "  " + _composition.VolumeLabel;
         }
         UpdateCounts();
         if (rebuildTree || ImageTree.ItemsSource is null)
