@@ -9,16 +9,16 @@ public static class ElTorito
     {
         // Needs the 32 KiB system area plus at least two 2048-byte descriptors, so anything
         // shorter has no volume descriptors to scan.
-        if (!stream.CanSeek || stream.Length < 32768 + 2048 * 2) return null;
+        if (!stream.CanSeek || stream.Length < 32768 + IsoProbe.SectorSize * 2) return null;
         long old = stream.Position;
         try
         {
-            byte[] vd = new byte[2048];
+            byte[] vd = new byte[IsoProbe.SectorSize];
             // Volume descriptors start at sector 16; the boot record is searched from sector 17 up
             // to sector 31, e.g. sector 17 sits at byte offset 34816.
             for (int lba = 17; lba < 32; lba++)
             {
-                long o = lba * 2048L;
+                long o = lba * (long)IsoProbe.SectorSize;
                 if (o + 75 > stream.Length) break;
                 stream.Position = o;
                 if (stream.Read(vd, 0, vd.Length) < 75) break;
@@ -31,7 +31,7 @@ public static class ElTorito
                 // sector times 2048.
                 int catalog = BitConverter.ToInt32(vd, 71);
                 if (catalog <= 0) return "El Torito catalog is missing.";
-                stream.Position = catalog * 2048L;
+                stream.Position = catalog * (long)IsoProbe.SectorSize;
                 byte[] validation = new byte[64];
                 if (stream.Read(validation, 0, validation.Length) < 64) return "El Torito";
                 string platform = validation[1] switch { 0 => "BIOS x86", 1 => "PowerPC", 2 => "Mac", 0xEF => "UEFI", _ => $"platform 0x{validation[1]:X2}" };
