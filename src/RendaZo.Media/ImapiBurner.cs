@@ -124,8 +124,8 @@ public sealed class ImapiBurner
                 throw new ImageFormatException("The disc is blank.");
             }
             // Both COM objects are released before the raw copy, so no IMAPI2 object stays alive
-            // during the long device read. The catch below releases them again only if a failure
-            // happens before this point.
+            // during the long device read. A copy failure other than ImageFormatException still
+            // reaches the catch below, whose second release attempts are each guarded by a try.
             Marshal.FinalReleaseComObject(reader);
             Marshal.FinalReleaseComObject(recorder);
             RawDeviceCopy(recorderId, outputPath, job);
