@@ -16,7 +16,7 @@ public sealed class OpticalDriveFormat : IImageFormat
     public bool CanCreate => false;
 
     public bool CanOpen(string path)
-        => OpticalDevicePath.TryNormalize(path, out _, out var device) && OpticalDevicePath.IsCdRomLetter(device);
+        => OpticalDevicePath.TryNormalize(path, out _, out var letter) && OpticalDevicePath.IsCdRomLetter(letter);
 
     public IImageSession Open(string path)
     {
