@@ -257,9 +257,9 @@ internal sealed class OpticalTrackEntry : IDirectoryEntry
     public DateTime? LastWriteTimeUtc => null;
 
     /// <summary>
-    /// Raw sectors are 2352 bytes; the long literal keeps large sector counts from overflowing int.
+    /// Raw sectors are 2352 bytes.
     /// </summary>
-    private long RawSize => _track.SectorCount * 2352L;
+    private long RawSize => _track.SectorCount * 2352;
     public IEnumerable<IDirectoryEntry> GetChildren() => Array.Empty<IDirectoryEntry>();
 
     /// <summary>
