@@ -339,7 +339,7 @@ public static class OpticalLayoutDetector
         return null;
     }
 
-    private static bool LooksLike(Stream stream, int raw, int userOffset, long magicOffset)
+    private static bool LooksLike(Stream stream, int sectorSize, int userOffset, long magicOffset)
     {
         if (magicOffset + 5 > stream.Length)
         {
@@ -348,7 +348,7 @@ public static class OpticalLayoutDetector
 
         // Raw layouts require the length to be an exact multiple of the sector size; cooked 2048
         // images may have a partial tail.
-        if (raw != 2048 && stream.Length % raw != 0)
+        if (sectorSize != 2048 && stream.Length % sectorSize != 0)
         {
             return false;
         }
@@ -358,5 +358,5 @@ public static class OpticalLayoutDetector
         return stream.Read(buffer) == 5 && System.Text.Encoding.ASCII.GetString(buffer) == "CD001";
     }
 
-    private static long Align(long length, int sector) => length / sector * sector;
+    private static long Align(long length, int sectorSize) => length / sectorSize * sectorSize;
 }
