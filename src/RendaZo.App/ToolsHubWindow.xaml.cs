@@ -105,10 +105,9 @@ public partial class ToolsHubWindow : Window
 	{
 		OpenFolderDialog openFolderDialog = new OpenFolderDialog();
 		openFolderDialog.Title = L.T("Dialog.WimMount");
-		OpenFolderDialog openFolderDialog2 = openFolderDialog;
-		if (openFolderDialog2.ShowDialog(this).GetValueOrDefault())
+		if (openFolderDialog.ShowDialog(this).GetValueOrDefault())
 		{
-			DismMountBox.Text = openFolderDialog2.FolderName;
+			DismMountBox.Text = openFolderDialog.FolderName;
 		}
 	}
 
@@ -131,10 +130,9 @@ public partial class ToolsHubWindow : Window
 	{
 		SaveFileDialog saveFileDialog = new SaveFileDialog();
 		saveFileDialog.Filter = DialogFilters.Audio;
-		SaveFileDialog saveFileDialog2 = saveFileDialog;
-		if (saveFileDialog2.ShowDialog(this).GetValueOrDefault())
+		if (saveFileDialog.ShowDialog(this).GetValueOrDefault())
 		{
-			AudioOutBox.Text = saveFileDialog2.FileName;
+			AudioOutBox.Text = saveFileDialog.FileName;
 		}
 	}
 
@@ -210,13 +208,12 @@ public partial class ToolsHubWindow : Window
 		SaveFileDialog saveFileDialog = new SaveFileDialog();
 		saveFileDialog.Filter = DialogFilters.Iso;
 		saveFileDialog.FileName = "disc.iso";
-		SaveFileDialog saveFileDialog2 = saveFileDialog;
-		if (!saveFileDialog2.ShowDialog(this).GetValueOrDefault())
+		if (!saveFileDialog.ShowDialog(this).GetValueOrDefault())
 		{
 			return;
 		}
 
-		string dest = saveFileDialog2.FileName;
+		string dest = saveFileDialog.FileName;
 		_jobs.Run(L.T("Job.CopyDisc"), delegate(IJobContext job)
 		{
 			_burner.CopyDiscToIso(drive.Id, dest, job);
@@ -436,13 +433,12 @@ public partial class ToolsHubWindow : Window
 	{
 		OpenFileDialog openFileDialog = new OpenFileDialog();
 		openFileDialog.Filter = filter;
-		OpenFileDialog openFileDialog2 = openFileDialog;
-		if (!openFileDialog2.ShowDialog().GetValueOrDefault())
+		if (!openFileDialog.ShowDialog().GetValueOrDefault())
 		{
 			return null;
 		}
 
-		return openFileDialog2.FileName;
+		return openFileDialog.FileName;
 	}
 
 	/// <summary>
