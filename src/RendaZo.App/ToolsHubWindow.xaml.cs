@@ -356,22 +356,22 @@ public partial class ToolsHubWindow : Window
 		OpticalLayout opticalLayout = OpticalLayoutDetector.Detect(fileStream);
 		// Fall back to 2048-byte sectors when no layout is detected; sector 16 then starts at 16 *
 		// 2048 = 32768 (0x8000).
-		int num = opticalLayout?.RawSectorSize ?? 2048;
+		int sectorSize = opticalLayout?.RawSectorSize ?? 2048;
 		// Widen to long before multiplying: sector 2,000,000 at 2352 bytes is 4,704,000,000, which
 		// overflows int.
-		long num2 = (long)value * (long)num;
-		byte[] array = new byte[num];
+		long offset = (long)value * sectorSize;
+		byte[] buffer = new byte[sectorSize];
 		// Clamp the seek to the last byte so an index past the end never moves Position beyond
 		// Length; an empty file gives Math.Max(0, -1) = 0.
-		fileStream.Position = Math.Min(num2, Math.Max(0L, fileStream.Length - 1));
-		// A sector that starts at or past the end reads nothing, so num3 stays 0 and the hex view
+		fileStream.Position = Math.Min(offset, Math.Max(0L, fileStream.Length - 1));
+		// A sector that starts at or past the end reads nothing, so read stays 0 and the hex view
 		// is empty instead of showing stale bytes.
-		int num3 = ((num2 >= fileStream.Length) ? 0 : fileStream.Read(array, 0, array.Length));
-		string text = ((opticalLayout == null)
+		int read = ((offset >= fileStream.Length) ? 0 : fileStream.Read(buffer, 0, buffer.Length));
+		string layoutText = ((opticalLayout == null)
 			? L.T("Tools.SectorLayoutDefault")
 			: L.F("Tools.SectorLayout", opticalLayout.RawSectorSize, opticalLayout.UserOffset));
-		SectorInfoBox.Text = L.F("Tools.SectorInfo", num2.ToString("X"), num3, text, fileStream.Length.ToString("N0"));
-		SectorHexBox.Text = ToHex(array, num3);
+		SectorInfoBox.Text = L.F("Tools.SectorInfo", offset.ToString("X"), read, layoutText, fileStream.Length.ToString("N0"));
+		SectorHexBox.Text = ToHex(buffer, read);
 	}
 
 	private void AttachVhd_Click(object sender, RoutedEventArgs e)
