@@ -27,9 +27,9 @@ internal static class UiTheme
 
     private static SolidColorBrush Hex(string value)
     {
-        var converter = (SolidColorBrush)new BrushConverter().ConvertFromString(value)!;
+        var brush = (SolidColorBrush)new BrushConverter().ConvertFromString(value)!;
         // Frozen brushes are read-only and can be shared across windows and threads.
-        converter.Freeze();
-        return converter;
+        brush.Freeze();
+        return brush;
     }
 }
